@@ -15,12 +15,12 @@ namespace Privobex.Ssh
         /// </summary>
         internal SftpFileInfo(string fullName, Libssh2.NativeMethods.SFTP_ATTRIBUTES attrs)
         {
-            var permissions = (int)attrs.permissions;
+            var permissions = (int)attrs.permissions.Value;
 
             this.FullName = fullName;
             this.Size = attrs.filesize;
-            this.Uid = (int)attrs.uid;
-            this.Gid = (int)attrs.gid;
+            this.Uid = (int)attrs.uid.Value;
+            this.Gid = (int)attrs.gid.Value;
             // The mask 511 is octal 0777, so only the rwx bits for owner, group and other are
             // kept. Type bits and setuid, setgid and sticky bits are dropped.
             this.Mode = new PosixFileMode(permissions & 511);
@@ -29,7 +29,7 @@ namespace Privobex.Ssh
             this.IsDirectory = (permissions & 61440) == 16384;
             this.IsRegularFile = (permissions & 61440) == 32768;
             // mtime is narrowed to int here, and FromUnixTime reads it back as unsigned.
-            this.ModifiedTime = FromUnixTime((int)attrs.mtime);
+            this.ModifiedTime = FromUnixTime((int)attrs.mtime.Value);
         }
         /// <summary>
         /// Mode is not set on this path, so it keeps the default value of PosixFileMode.

@@ -228,8 +228,11 @@ namespace Privobex.Ssh.Libssh2
             using (var source = new MarshaledString(sourceFileName))
             using (var dest = new MarshaledString(targetFileName))
             {
-                // With overwrite, flag 0x00000001 is passed to the native rename. Without it, no
-                // flags are passed.
+                // With overwrite, flag 0x00000001 is passed to the native rename, but libssh2 sends
+                // it only to SFTP v5+ servers; v3 servers such as OpenSSH refuse to rename onto an
+                // existing file, so the target is deleted first.
+                if (overwrite)
+                    await this.DeleteFileAsync(targetFileName).ConfigureAwait(false);
                 await this.session.InvokeAsync(
                     () => NativeMethods.libssh2_sftp_rename_ex(this.sftp, source.Pointer, source.Length, dest.Pointer, dest.Length, overwrite ? 0x00000001 : 0),
                     this.disposer.Token,
@@ -312,16 +315,16 @@ namespace Privobex.Ssh.Libssh2
 
                                 if (modifiedTime.HasValue)
                                 {
-                                    attrs->flags |= 0x00000008;
+                                    attrs->flags = new CULong(attrs->flags.Value | 0x00000008);
                                     // The time flag covers both access and modified time, so both
                                     // get the same Unix seconds value. For example, a time 1000
                                     // seconds after the epoch stores 1000 in each.
-                                    attrs->atime = attrs->mtime = (uint)SftpFileInfo.ToUnixTime(modifiedTime.Value);
+                                    attrs->atime = attrs->mtime = new CULong((uint)SftpFileInfo.ToUnixTime(modifiedTime.Value));
                                 }
                                 if (mode.HasValue)
                                 {
-                                    attrs->flags |= 0x00000004;
-                                    attrs->permissions = (uint)mode.Value.OctalValue;
+                                    attrs->flags = new CULong(attrs->flags.Value | 0x00000004);
+                                    attrs->permissions = new CULong((uint)mode.Value.OctalValue);
                                 }
                             }
 

@@ -57,8 +57,9 @@ namespace Privobex.Ssh.Libssh2
 
         /// <summary>
         /// Runs before the first call through this class, so libssh2.dll is found in lib\win32\x64
-        /// or lib\win32\x86, matching the process bitness. Constants are inlined and do not trigger
-        /// it. PATH changes only for this process.
+        /// or lib\win32\x86, matching the process bitness, and elsewhere than Windows the name
+        /// libssh2.dll stands for the system's libssh2.so.1. Constants are inlined and do not
+        /// trigger it. PATH changes only for this process.
         /// </summary>
         static NativeMethods()
         {
@@ -68,6 +69,8 @@ namespace Privobex.Ssh.Libssh2
             var libDir = Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath ?? Path.GetDirectoryName(typeof(NativeMethods).Assembly.Location), "lib", "win32", Environment.Is64BitProcess ? "x64" : "x86");
             pathEnv += ";" + libDir;
             Environment.SetEnvironmentVariable("PATH", pathEnv, EnvironmentVariableTarget.Process);
+            if (!OperatingSystem.IsWindows())
+                NativeLibrary.SetDllImportResolver(typeof(NativeMethods).Assembly, (name, assembly, searchPath) => name == "libssh2.dll" && NativeLibrary.TryLoad("libssh2.so.1", out var handle) ? handle : IntPtr.Zero);
 
             // Initialises the library once per app domain, before any session is created.
             libssh2_init(0);
@@ -118,19 +121,20 @@ namespace Privobex.Ssh.Libssh2
         }
 
         /// <summary>
-        /// Field order, types and sequential layout must match libssh2's C struct. atime and mtime
-        /// are 32-bit Unix seconds.
+        /// Field order, types and sequential layout must match libssh2's C struct. Its unsigned
+        /// long fields are CULong: 4 bytes on Windows, 8 on 64-bit Linux. atime and mtime are Unix
+        /// seconds.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         public struct SFTP_ATTRIBUTES
         {
-            public uint flags;
+            public CULong flags;
             public long filesize;
-            public uint uid;
-            public uint gid;
-            public uint permissions;
-            public uint atime;
-            public uint mtime;
+            public CULong uid;
+            public CULong gid;
+            public CULong permissions;
+            public CULong atime;
+            public CULong mtime;
         }
 
         [DllImport("libssh2.dll", EntryPoint = "libssh2_init", CallingConvention = CallingConvention.Cdecl)]

@@ -307,7 +307,7 @@ namespace Privobex.Ssh.Libssh2
 			// and leaves the other attributes alone.
 			NativeMethods.SFTP_ATTRIBUTES attributes = new NativeMethods.SFTP_ATTRIBUTES
 			{
-				flags = 1u,
+				flags = new CULong(1u),
 				filesize = value
 			};
 			IntPtr attrsPtr = new IntPtr((void*)(&attributes));

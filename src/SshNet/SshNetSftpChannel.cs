@@ -122,7 +122,7 @@ namespace Privobex.Ssh.SshNet
                 // Permissions are set after Open has created the file. An existing file's mode is
                 // left unchanged.
                 origAttributes = this.client.GetAttributes(fileName);
-                origAttributes.SetPermissions((short)permissions.OctalValue);
+                origAttributes.SetPermissions((short)permissions.DecimalValue);
                 this.client.SetAttributes(fileName, origAttributes);
             }
             
@@ -148,7 +148,7 @@ namespace Privobex.Ssh.SshNet
                 if (modifiedTime != null)
                     attributes.LastWriteTime = modifiedTime.Value;
                 if (mode != null)
-                    attributes.SetPermissions((short)mode.Value.OctalValue);
+                    attributes.SetPermissions((short)mode.Value.DecimalValue);
 
                 this.client.SetAttributes(path, attributes);
             }

@@ -195,7 +195,9 @@ namespace Privobex.Ssh.Libssh2
                 foreach (var decoder in decoders)
                     decoder.Flush();
 
-                // OpenSSH sends the exit status before the end of the channel's data.
+                // OpenSSH may send the exit status after the end of the channel's data, but always
+                // before it closes the channel.
+                await this.InvokeAsync(() => NativeMethods.libssh2_channel_wait_closed(channel), cancellationToken, IntPtr.Zero).ConfigureAwait(false);
                 return await this.InvokeAsync(() => NativeMethods.libssh2_channel_get_exit_status(channel), cancellationToken, IntPtr.Zero).ConfigureAwait(false);
             }
             finally

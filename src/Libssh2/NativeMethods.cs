@@ -284,6 +284,9 @@ namespace Privobex.Ssh.Libssh2
         [DllImport("libssh2.dll", EntryPoint = "libssh2_channel_eof", CallingConvention = CallingConvention.Cdecl)]
         public static extern int libssh2_channel_eof(IntPtr channel);
 
+        [DllImport("libssh2.dll", EntryPoint = "libssh2_channel_wait_closed", CallingConvention = CallingConvention.Cdecl)]
+        public static extern int libssh2_channel_wait_closed(IntPtr channel);
+
         [DllImport("libssh2.dll", EntryPoint = "libssh2_channel_get_exit_status", CallingConvention = CallingConvention.Cdecl)]
         public static extern int libssh2_channel_get_exit_status(IntPtr channel);
     }

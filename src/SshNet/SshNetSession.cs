@@ -51,7 +51,6 @@ namespace Privobex.Ssh.SshNet
             using (var sshCommand = this.client.CreateCommand(command))
             {
                 var executing = sshCommand.BeginExecute();
-                var executeTask = Task.Factory.FromAsync<string>(executing, sshCommand.EndExecute);
                 var drainStandardTask = DrainPipeAsync(executing, sshCommand.OutputStream, outputDataReceived);
                 var drainErrorTask = DrainPipeAsync(executing, sshCommand.ExtendedOutputStream, errorDataReceived);
 
@@ -59,8 +58,12 @@ namespace Privobex.Ssh.SshNet
                 // awaited; ExitStatus is read after the registration is gone.
                 using (cancellationToken.Register(sshCommand.CancelAsync))
                 {
-                    await Task.WhenAll(executeTask, drainStandardTask, drainErrorTask).ConfigureAwait(false);
+                    await Task.WhenAll(drainStandardTask, drainErrorTask).ConfigureAwait(false);
                 }
+
+                // EndExecute reads what is left of OutputStream into its result, so it is called
+                // only after both drains, which end once the command has.
+                sshCommand.EndExecute(executing);
 
                 return sshCommand.ExitStatus;
             }

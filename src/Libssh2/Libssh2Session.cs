@@ -210,22 +210,22 @@ namespace Privobex.Ssh.Libssh2
 
         internal int Invoke(Func<int> call, CancellationToken cancellationToken, IntPtr sftp)
         {
-            return this.CallAsync(call, result => Math.Min(result, 0), cancellationToken, sftp, true).GetAwaiter().GetResult();
+            return this.CallAsync(call, GetError, cancellationToken, sftp, true).GetAwaiter().GetResult();
         }
 
         internal IntPtr Invoke(Func<IntPtr> call, CancellationToken cancellationToken, IntPtr sftp)
         {
-            return this.CallAsync(call, result => (int)Math.Min(result.ToInt64(), 0), cancellationToken, sftp, true).GetAwaiter().GetResult();
+            return this.CallAsync(call, GetError, cancellationToken, sftp, true).GetAwaiter().GetResult();
         }
 
         internal Task<int> InvokeAsync(Func<int> call, CancellationToken cancellationToken, IntPtr sftp)
         {
-            return this.CallAsync(call, result => Math.Min(result, 0), cancellationToken, sftp, false);
+            return this.CallAsync(call, GetError, cancellationToken, sftp, false);
         }
 
         internal Task<IntPtr> InvokeAsync(Func<IntPtr> call, CancellationToken cancellationToken, IntPtr sftp)
         {
-            return this.CallAsync(call, result => (int)Math.Min(result.ToInt64(), 0), cancellationToken, sftp, false);
+            return this.CallAsync(call, GetError, cancellationToken, sftp, false);
         }
 
         /// <summary>
@@ -301,6 +301,19 @@ namespace Privobex.Ssh.Libssh2
 
             this.socket.Poll(100000, mode);
             cancellationToken.ThrowIfCancellationRequested();
+        }
+
+        /// <summary>
+        /// For calls that return an int or a ssize_t: a negative result is the error code.
+        /// </summary>
+        private static int GetError(int result)
+        {
+            return Math.Min(result, 0);
+        }
+
+        private static int GetError(IntPtr result)
+        {
+            return (int)Math.Min(result.ToInt64(), 0);
         }
 
         private int GetHandleError(IntPtr result)

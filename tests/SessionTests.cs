@@ -105,16 +105,20 @@ namespace Privobex.Ssh.Tests
             }
         }
 
-        [Fact]
-        public async Task ExecuteCommandAsync_CancellationStopsCommand()
+        [Theory]
+        [InlineData(TestServer.Libssh2)]
+        [InlineData(TestServer.SshNet)]
+        public async Task ExecuteCommandAsync_CancellationStopsCommand(string backEnd)
         {
-            var session = await TestServer.ConnectAsync(TestServer.Libssh2);
+            var session = await TestServer.ConnectAsync(backEnd);
             using (var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(500)))
             {
                 var started = DateTime.UtcNow;
+                var cancelled = Assert.ThrowsAnyAsync<OperationCanceledException>(() => session.ExecuteCommandAsync("sleep 60", null, cancellation.Token));
 
-                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => session.ExecuteCommandAsync("sleep 60", null, cancellation.Token));
-                Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10));
+                // A hang fails here rather than holding up the run.
+                Assert.Same(cancelled, await Task.WhenAny(cancelled, Task.Delay(TimeSpan.FromSeconds(10))));
+                await cancelled;
 
                 // The session goes on working after a cancelled command.
                 Assert.Equal(0, (await session.ExecuteCommandAsync("true", null, CancellationToken.None)).ExitCode);

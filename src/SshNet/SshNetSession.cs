@@ -55,10 +55,12 @@ namespace Privobex.Ssh.SshNet
                 var drainErrorTask = DrainPipeAsync(executing, sshCommand.ExtendedOutputStream, errorDataReceived);
 
                 // Cancellation calls CancelAsync only while the command and both drains are being
-                // awaited; ExitStatus is read after the registration is gone.
+                // awaited; ExitStatus is read after the registration is gone. The cancelled token
+                // also ends the wait, since the drains need not end once the channel is cancelled;
+                // leaving the command's using then disposes its pipes, which wakes them.
                 using (cancellationToken.Register(sshCommand.CancelAsync))
                 {
-                    await Task.WhenAll(drainStandardTask, drainErrorTask).ConfigureAwait(false);
+                    await Task.WhenAll(drainStandardTask, drainErrorTask).WaitAsync(cancellationToken).ConfigureAwait(false);
                 }
 
                 // EndExecute reads what is left of OutputStream into its result, so it is called

@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Privobex.Ssh.Libssh2;
 using Xunit;
 
 namespace Privobex.Ssh.Tests
@@ -43,20 +46,22 @@ namespace Privobex.Ssh.Tests
             await refused;
         }
 
-        [Fact]
-        public async Task ConnectAsync_ChecksHostKeyHash()
+        [Theory]
+        [InlineData(TestServer.Libssh2)]
+        [InlineData(TestServer.SshNet)]
+        public async Task ConnectAsync_ChecksHostKeyHash(string backEnd)
         {
             // The host key blob is the base64 field of the public key file.
             var blob = Convert.FromBase64String(File.ReadAllText(TestServer.KeyFile("ssh_host_ed25519_key.pub")).Split(' ')[1]);
 
             foreach (var hash in new[] { MD5.HashData(blob), SHA1.HashData(blob) })
             {
-                using (await SshSession.ConnectAsync(TestServer.Host(hash), TestServer.Password(), CancellationToken.None))
-                {
-                }
+                // SSH.NET's SFTP channel is a connection of its own, checked the same way.
+                using (var session = await TestServer.ConnectAsync(backEnd, hostKeyHash: hash))
+                    await session.Sftp.GetFileInfoAsync("/");
 
                 hash[0] ^= 1;
-                await Assert.ThrowsAsync<AuthenticationException>(() => SshSession.ConnectAsync(TestServer.Host(hash), TestServer.Password(), CancellationToken.None));
+                await Assert.ThrowsAsync<AuthenticationException>(() => TestServer.ConnectAsync(backEnd, hostKeyHash: hash));
             }
         }
 
@@ -93,15 +98,17 @@ namespace Privobex.Ssh.Tests
             Assert.Equal(new[] { "e1", "e2" }, error);
         }
 
-        [Fact]
-        public async Task ExecuteCommandAsync_PassesEnvironmentVariables()
+        [Theory]
+        [InlineData(TestServer.Libssh2)]
+        [InlineData(TestServer.SshNet)]
+        public async Task ExecuteCommandAsync_PassesEnvironmentVariables(string backEnd)
         {
-            using (var session = await TestServer.ConnectAsync(TestServer.Libssh2))
+            using (var session = await TestServer.ConnectAsync(backEnd))
             {
-                var variables = new Dictionary<string, string> { { "PRIVOBEX_X", "value 1" } };
-                var result = await session.ExecuteCommandAsync("echo $PRIVOBEX_X", variables, CancellationToken.None);
+                var variables = new Dictionary<string, string> { { "PRIVOBEX_X", "value 1" }, { "PRIVOBEX_Y", "it's $HOME" } };
+                var result = await session.ExecuteCommandAsync("echo \"$PRIVOBEX_X\"; echo \"$PRIVOBEX_Y\"", variables, CancellationToken.None);
 
-                Assert.Equal(new[] { "value 1" }, result.Output);
+                Assert.Equal(new[] { "value 1", "it's $HOME" }, result.Output);
             }
         }
 
@@ -140,6 +147,15 @@ namespace Privobex.Ssh.Tests
             session.Dispose();
 
             await Assert.ThrowsAsync<ObjectDisposedException>(() => sftp.ListDirectoryAsync("/"));
+        }
+
+        [Fact]
+        public void NativeMethods_EveryImportResolves()
+        {
+            // The static constructor maps the library's name; an entry point libssh2 does not
+            // export throws here.
+            RuntimeHelpers.RunClassConstructor(typeof(NativeMethods).TypeHandle);
+            Marshal.PrelinkAll(typeof(NativeMethods));
         }
 
         [Fact]

@@ -53,6 +53,12 @@ namespace Privobex.Ssh.Tests
                 using (var stream = await session.Sftp.OpenAsync(path, FileAccess.Write, FileMode.Append))
                     stream.Write(new byte[] { 6 }, 0, 1);
                 Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, File.ReadAllBytes(path));
+
+                // CreateNew refuses a file that exists and leaves it whole.
+                await Assert.ThrowsAnyAsync<Exception>(() => session.Sftp.OpenAsync(path, FileAccess.Write, FileMode.CreateNew));
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, File.ReadAllBytes(path));
+                (await session.Sftp.OpenAsync(path + "-new", FileAccess.Write, FileMode.CreateNew)).Dispose();
+                Assert.True(File.Exists(path + "-new"));
             }
         }
 
@@ -75,7 +81,7 @@ namespace Privobex.Ssh.Tests
                 Assert.Equal(4, stream.Position);
 
                 stream.Position = 1;
-                stream.Write(new byte[] { 9 }, 0, 1);
+                stream.WriteByte(9);
                 stream.SetLength(3);
                 Assert.Equal(3, stream.Length);
                 stream.Flush();

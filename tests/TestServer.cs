@@ -43,12 +43,12 @@ namespace Privobex.Ssh.Tests
         /// <summary>
         /// Connects through the public entry point (libssh2 here) or straight to the SSH.NET back end.
         /// </summary>
-        public static Task<SshSession> ConnectAsync(string backEnd, SshCredentials credentials = null)
+        public static Task<SshSession> ConnectAsync(string backEnd, SshCredentials credentials = null, byte[] hostKeyHash = null)
         {
             if (backEnd == SshNet)
-                return SshNetSession.ConnectAsync(Host(), credentials ?? Password(), CancellationToken.None);
+                return SshNetSession.ConnectAsync(Host(hostKeyHash), credentials ?? Password(), CancellationToken.None);
             else
-                return SshSession.ConnectAsync(Host(), credentials ?? Password(), CancellationToken.None);
+                return SshSession.ConnectAsync(Host(hostKeyHash), credentials ?? Password(), CancellationToken.None);
         }
 
         /// <summary>

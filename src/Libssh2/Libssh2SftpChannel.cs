@@ -158,8 +158,8 @@ namespace Privobex.Ssh.Libssh2
                 finally
                 {
                     // Runs on normal end, cancellation or error, so the directory handle is always
-                    // closed.
-                    NativeMethods.libssh2_sftp_close_handle(ptr);
+                    // closed, through the session like every other call and with an empty token.
+                    await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_close_handle(ptr), CancellationToken.None, this.sftp).ConfigureAwait(false);
                 }
             }
 
@@ -375,8 +375,9 @@ namespace Privobex.Ssh.Libssh2
                     lock (this.streams)
                     {
                         // Disposing from a snapshot outside the lock lets streams touch the list
-                        // while they close.
+                        // while they close; the list is emptied with the same lock.
                         streams = this.streams.ToArray();
+                        this.streams.Clear();
                     }
                     foreach (var stream in streams)
                     {
@@ -390,7 +391,6 @@ namespace Privobex.Ssh.Libssh2
                         {
                         }
                     }
-                    this.streams.Clear();
 
                     // Cancelling after the streams are closed aborts any operation still waiting
                     // on this channel.
@@ -427,7 +427,7 @@ namespace Privobex.Ssh.Libssh2
                     flags |= NativeMethods.SftpFxf.Append;
                     break;
                 case FileMode.CreateNew:
-                    flags |= NativeMethods.SftpFxf.Create | NativeMethods.SftpFxf.Truncate;
+                    flags |= NativeMethods.SftpFxf.Create | NativeMethods.SftpFxf.Exists;
                     break;
                 case FileMode.Create:
                     flags |= NativeMethods.SftpFxf.Create | NativeMethods.SftpFxf.Truncate;

@@ -24,8 +24,8 @@ namespace Privobex.Ssh.Libssh2
         public const int LIBSSH2_SFTP_S_IFDIR = 1 << 14; // 0040000 
         public const int LIBSSH2_SFTP_S_IFBLK = 1 << 13 | 1 << 14; // 0060000 
         public const int LIBSSH2_SFTP_S_IFREG = 1 << 15; // 0100000 
-        public const int LIBSSH2_SFTP_S_IFLNK = 1 << 12 | 1 << 15; // 0120000 
-        public const int LIBSSH2_SFTP_S_IFSOCK = 1 << 12 | 1 << 13 | 1 << 15; // 0140000 
+        public const int LIBSSH2_SFTP_S_IFLNK = 1 << 13 | 1 << 15; // 0120000 
+        public const int LIBSSH2_SFTP_S_IFSOCK = 1 << 14 | 1 << 15; // 0140000 
         /// <summary>
         /// stat_type values for libssh2_sftp_stat_ex: LSTAT reports a link itself rather than its
         /// target, and SETSTAT writes attributes instead of reading them.
@@ -117,6 +117,9 @@ namespace Privobex.Ssh.Libssh2
             Append = 0x00000004,
             Create = 0x00000008,
             Truncate = 0x00000010,
+            /// <summary>
+            /// SFTP's SSH_FXF_EXCL: with Create, the open fails if the file already exists.
+            /// </summary>
             Exists = 0x00000020
         }
 
@@ -190,7 +193,11 @@ namespace Privobex.Ssh.Libssh2
         [DllImport("libssh2.dll", EntryPoint = "libssh2_sftp_unlink_ex", CallingConvention = CallingConvention.Cdecl)]
         public static extern int libssh2_sftp_unlink_ex(IntPtr sftp, IntPtr filename, uint filename_len);
 
-        [DllImport("libssh2.dll", EntryPoint = "libssh2_sftp_close", CallingConvention = CallingConvention.Cdecl)]
+        /// <summary>
+        /// libssh2_sftp_close is a header macro for libssh2_sftp_close_handle, which is what the
+        /// library exports.
+        /// </summary>
+        [DllImport("libssh2.dll", EntryPoint = "libssh2_sftp_close_handle", CallingConvention = CallingConvention.Cdecl)]
         public static extern int libssh2_sftp_close(IntPtr handle);
 
         [DllImport("libssh2.dll", EntryPoint = "libssh2_session_disconnect_ex", CallingConvention = CallingConvention.Cdecl)]

@@ -63,8 +63,8 @@ namespace Privobex.Ssh.Libssh2
 				{
 					throw new ObjectDisposedException("SftpStream");
 				}
-				// Tell and seek act only on the local handle offset and are called directly,
-				// without Session.Invoke.
+				// Tell only reads the handle's offset and is called directly; seek also drops the
+				// reads pending on the session, so it goes through Session.Invoke.
 				return NativeMethods.libssh2_sftp_tell64(this.handle);
 			}
 			set
@@ -73,7 +73,7 @@ namespace Privobex.Ssh.Libssh2
 				{
 					throw new ObjectDisposedException("SftpStream");
 				}
-				NativeMethods.libssh2_sftp_seek64(this.handle, value);
+				this.Session.Invoke(() => { NativeMethods.libssh2_sftp_seek64(this.handle, value); return 0; }, this.disposer.Token, this.Sftp);
 			}
 		}
 		private IntPtr Sftp
@@ -208,8 +208,9 @@ namespace Privobex.Ssh.Libssh2
 				throw new ObjectDisposedException("SftpStream");
 			}
 			byte c;
-			// This call bypasses Session.Invoke and the disposer token, unlike Read.
-			int num = NativeMethods.libssh2_sftp_read(this.handle, new IntPtr((void*)(&c)), new IntPtr(1)).ToInt32();
+			IntPtr bytePtr = new IntPtr((void*)(&c));
+			// Like Read, this call goes through Session.Invoke with the disposer token.
+			int num = this.Session.Invoke(() => NativeMethods.libssh2_sftp_read(this.handle, bytePtr, new IntPtr(1)), this.disposer.Token, this.Sftp).ToInt32();
 			int result;
 			if (num == 1)
 			{
@@ -217,8 +218,8 @@ namespace Privobex.Ssh.Libssh2
 			}
 			else
 			{
-				// A result of -37 falls back to the base implementation, which reads one byte
-				// through Read and so goes through Session.Invoke.
+				// Invoke already waits out -37 (EAGAIN); the base implementation, which reads one
+				// byte through Read, stays the fallback for it.
 				if (num == -37)
 				{
 					result = base.ReadByte();
@@ -262,9 +263,10 @@ namespace Privobex.Ssh.Libssh2
 			{
 				throw new ObjectDisposedException("SftpStream");
 			}
-			// Any result other than exactly one byte falls back to the base implementation, which
-			// writes through Write and so goes through Session.Invoke.
-			if (NativeMethods.libssh2_sftp_write(this.handle, new IntPtr((void*)(&value)), new IntPtr(1)) != new IntPtr(1))
+			// Like Write, this call goes through Session.Invoke. Any result other than exactly one
+			// byte falls back to the base implementation, which writes through Write.
+			IntPtr valuePtr = new IntPtr((void*)(&value));
+			if (this.Session.Invoke(() => NativeMethods.libssh2_sftp_write(this.handle, valuePtr, new IntPtr(1)), this.disposer.Token, this.Sftp) != new IntPtr(1))
 			{
 				base.WriteByte(value);
 			}

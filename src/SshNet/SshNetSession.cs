@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Security.Authentication;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 
 namespace Privobex.Ssh.SshNet
 {
@@ -13,10 +17,12 @@ namespace Privobex.Ssh.SshNet
         private SshClient client;
         private Lazy<SshNetSftpChannel> sftp;
         private bool disposed;
+        private byte[] hostKeyHash;
 
-        internal SshNetSession(SshClient client)
+        internal SshNetSession(SshClient client, byte[] hostKeyHash)
         {
             this.client = client;
+            this.hostKeyHash = hostKeyHash;
             // The transfer channel opens on first access to Sftp; Lazy's default mode opens it
             // only once even under concurrent access, and rethrows a cached exception if opening
             // failed.
@@ -28,11 +34,18 @@ namespace Privobex.Ssh.SshNet
         public static Task<SshSession> ConnectAsync(SshHostAddress host, SshCredentials credentials, CancellationToken cancellationToken)
         {
             var client = new SshClient(new ConnectionInfo(host.HostName, host.Port, credentials.UserName, credentials.GetAuthenticationMethod()));
+            var hostKeyRefused = false;
+            client.HostKeyReceived += (sender, e) => hostKeyRefused = !CheckHostKey(host.HostKeyHash, e);
 
             try
             {
                 client.Connect();
-                return Task.FromResult<SshSession>(new SshNetSession(client));
+                return Task.FromResult<SshSession>(new SshNetSession(client, host.HostKeyHash));
+            }
+            catch (SshConnectionException ex) when (hostKeyRefused)
+            {
+                client.Dispose();
+                throw new AuthenticationException("The host key of " + host.ToString() + " does not match the expected hash.", ex);
             }
             catch
             {
@@ -48,6 +61,11 @@ namespace Privobex.Ssh.SshNet
             Action<string> errorDataReceived,
             CancellationToken cancellationToken)
         {
+            // SSH.NET's command sends no environment requests, so the variables are exported by
+            // the remote shell ahead of the command, each quoted as one word.
+            if (environmentVariables != null)
+                command = string.Concat(environmentVariables.Select(v => "export '" + (v.Key + "=" + v.Value).Replace("'", "'\\''") + "'; ")) + command;
+
             using (var sshCommand = this.client.CreateCommand(command))
             {
                 var executing = sshCommand.BeginExecute();
@@ -141,9 +159,22 @@ namespace Privobex.Ssh.SshNet
             decoder.Flush();
         }
 
+        /// <summary>
+        /// Trusts the host key where it has the expected hash, of 16 bytes for MD5 or 20 for SHA-1,
+        /// or where none is expected, and tells whether it did.
+        /// </summary>
+        private static bool CheckHostKey(byte[] hostKeyHash, HostKeyEventArgs e)
+        {
+            if (hostKeyHash != null)
+                e.CanTrust = (hostKeyHash.Length == 16 ? MD5.HashData(e.HostKey) : SHA1.HashData(e.HostKey)).SequenceEqual(hostKeyHash);
+            return e.CanTrust;
+        }
+
         private SshNetSftpChannel OpenSftpChannel()
         {
+            // The transfer channel is a connection of its own, so its host key is checked too.
             var sftp = new SftpClient(this.client.ConnectionInfo);
+            sftp.HostKeyReceived += (sender, e) => CheckHostKey(this.hostKeyHash, e);
 
             sftp.Connect();
             return new SshNetSftpChannel(sftp);

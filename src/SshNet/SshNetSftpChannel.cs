@@ -120,10 +120,18 @@ namespace Privobex.Ssh.SshNet
             if (origAttributes == null)
             {
                 // Permissions are set after Open has created the file. An existing file's mode is
-                // left unchanged.
-                origAttributes = this.client.GetAttributes(fileName);
-                origAttributes.SetPermissions((short)permissions.DecimalValue);
-                this.client.SetAttributes(fileName, origAttributes);
+                // left unchanged. Where that fails, the opened stream is closed.
+                try
+                {
+                    origAttributes = this.client.GetAttributes(fileName);
+                    origAttributes.SetPermissions((short)permissions.DecimalValue);
+                    this.client.SetAttributes(fileName, origAttributes);
+                }
+                catch
+                {
+                    stream.Dispose();
+                    throw;
+                }
             }
             
             return Task.FromResult<Stream>(stream);

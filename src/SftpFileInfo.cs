@@ -24,10 +24,9 @@ namespace Privobex.Ssh
             // The mask 511 is octal 0777, so only the rwx bits for owner, group and other are
             // kept. Type bits and setuid, setgid and sticky bits are dropped.
             this.Mode = new PosixFileMode(permissions & 511);
-            // The mask 61440 is octal 0170000, the file type field. A value of 16384 (octal
-            // 040000) means a directory and 32768 (octal 0100000) means a regular file.
-            this.IsDirectory = (permissions & 61440) == 16384;
-            this.IsRegularFile = (permissions & 61440) == 32768;
+            // The file type field is compared whole, as NativeMethods explains.
+            this.IsDirectory = (permissions & Libssh2.NativeMethods.LIBSSH2_SFTP_S_IFMT) == Libssh2.NativeMethods.LIBSSH2_SFTP_S_IFDIR;
+            this.IsRegularFile = (permissions & Libssh2.NativeMethods.LIBSSH2_SFTP_S_IFMT) == Libssh2.NativeMethods.LIBSSH2_SFTP_S_IFREG;
             // mtime is narrowed to int here, and FromUnixTime reads it back as unsigned.
             this.ModifiedTime = FromUnixTime((int)attrs.mtime.Value);
         }

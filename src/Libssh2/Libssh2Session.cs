@@ -18,7 +18,7 @@ namespace Privobex.Ssh.Libssh2
     /// </summary>
     internal sealed class Libssh2Session : SshSession
     {
-        private const int LIBSSH2_ERROR_EAGAIN = -37;
+        internal const int LIBSSH2_ERROR_EAGAIN = -37;
         private const int LIBSSH2_ERROR_SFTP_PROTOCOL = -31;
 
         private readonly SemaphoreSlim gate = new SemaphoreSlim(1, 1);

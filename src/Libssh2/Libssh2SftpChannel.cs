@@ -256,13 +256,13 @@ namespace Privobex.Ssh.Libssh2
                 {
                     try
                     {
-                        // Request type 0 reads attributes into the pinned buffer.
+                        // LIBSSH2_SFTP_STAT reads attributes into the pinned buffer.
                         await this.session.InvokeAsync(
                             () => NativeMethods.libssh2_sftp_stat_ex(
                                 this.sftp,
                                 path2.Pointer,
                                 path2.Length,
-                                0,
+                                NativeMethods.LIBSSH2_SFTP_STAT,
                                 attrsHandle.AddrOfPinnedObject()
                             ),
                             this.disposer.Token,
@@ -315,7 +315,7 @@ namespace Privobex.Ssh.Libssh2
 
                                 if (modifiedTime.HasValue)
                                 {
-                                    attrs->flags = new CULong(attrs->flags.Value | 0x00000008);
+                                    attrs->flags = new CULong(attrs->flags.Value | NativeMethods.LIBSSH2_SFTP_ATTR_ACMODTIME);
                                     // The time flag covers both access and modified time, so both
                                     // get the same Unix seconds value. For example, a time 1000
                                     // seconds after the epoch stores 1000 in each.
@@ -323,19 +323,19 @@ namespace Privobex.Ssh.Libssh2
                                 }
                                 if (mode.HasValue)
                                 {
-                                    attrs->flags = new CULong(attrs->flags.Value | 0x00000004);
+                                    attrs->flags = new CULong(attrs->flags.Value | NativeMethods.LIBSSH2_SFTP_ATTR_PERMISSIONS);
                                     attrs->permissions = new CULong((uint)mode.Value.OctalValue);
                                 }
                             }
 
-                            // Request type 2 writes the flagged attributes instead of reading
-                            // them.
+                            // LIBSSH2_SFTP_SETSTAT writes the flagged attributes instead of
+                            // reading them.
                             await this.session.InvokeAsync(
                                 () => NativeMethods.libssh2_sftp_stat_ex(
                                     this.sftp,
                                     path2.Pointer,
                                     path2.Length,
-                                    2,
+                                    NativeMethods.LIBSSH2_SFTP_SETSTAT,
                                     dataHandle.AddrOfPinnedObject()
                                 ),
                                 this.disposer.Token,

@@ -218,9 +218,9 @@ namespace Privobex.Ssh.Libssh2
 			}
 			else
 			{
-				// Invoke already waits out -37 (EAGAIN); the base implementation, which reads one
-				// byte through Read, stays the fallback for it.
-				if (num == -37)
+				// Invoke already waits out EAGAIN; the base implementation, which reads one byte
+				// through Read, stays the fallback for it.
+				if (num == Libssh2Session.LIBSSH2_ERROR_EAGAIN)
 				{
 					result = base.ReadByte();
 				}
@@ -305,11 +305,11 @@ namespace Privobex.Ssh.Libssh2
 			{
 				throw new ObjectDisposedException("SftpStream");
 			}
-			// Setting flags to 1 marks only filesize as present, so the server changes the size
-			// and leaves the other attributes alone.
+			// LIBSSH2_SFTP_ATTR_SIZE marks only filesize as present, so the server changes the
+			// size and leaves the other attributes alone.
 			NativeMethods.SFTP_ATTRIBUTES attributes = new NativeMethods.SFTP_ATTRIBUTES
 			{
-				flags = new CULong(1u),
+				flags = new CULong(NativeMethods.LIBSSH2_SFTP_ATTR_SIZE),
 				filesize = value
 			};
 			IntPtr attrsPtr = new IntPtr((void*)(&attributes));

@@ -421,13 +421,13 @@ namespace Privobex.Ssh.Libssh2
             switch (mode)
             {
                 case FileMode.Open:
-                    flags |= NativeMethods.SftpFxf.Exists;
+                    flags |= NativeMethods.SftpFxf.Exclusive;
                     break;
                 case FileMode.Append:
                     flags |= NativeMethods.SftpFxf.Append;
                     break;
                 case FileMode.CreateNew:
-                    flags |= NativeMethods.SftpFxf.Create | NativeMethods.SftpFxf.Exists;
+                    flags |= NativeMethods.SftpFxf.Create | NativeMethods.SftpFxf.Exclusive;
                     break;
                 case FileMode.Create:
                     flags |= NativeMethods.SftpFxf.Create | NativeMethods.SftpFxf.Truncate;

@@ -120,7 +120,7 @@ namespace Privobex.Ssh.Libssh2
             /// <summary>
             /// SFTP's SSH_FXF_EXCL: with Create, the open fails if the file already exists.
             /// </summary>
-            Exists = 0x00000020
+            Exclusive = 0x00000020
         }
 
         /// <summary>

@@ -22,14 +22,14 @@ namespace Privobex.Ssh.Libssh2
 		{
 			get
 			{
-				return (this.fxf & NativeMethods.SftpFxf.Read) != (NativeMethods.SftpFxf)0u;
+				return (this.fxf & NativeMethods.SftpFxf.Read) != 0;
 			}
 		}
 		public override bool CanWrite
 		{
 			get
 			{
-				return (this.fxf & NativeMethods.SftpFxf.Write) != (NativeMethods.SftpFxf)0u;
+				return (this.fxf & NativeMethods.SftpFxf.Write) != 0;
 			}
 		}
 		public override bool CanSeek
@@ -50,7 +50,7 @@ namespace Privobex.Ssh.Libssh2
 				NativeMethods.SFTP_ATTRIBUTES attributes = default(NativeMethods.SFTP_ATTRIBUTES);
 				// The native call writes into this stack struct through the pointer; Invoke runs
 				// synchronously, so the struct outlives the call.
-				IntPtr attrsPtr = new IntPtr((void*)(&attributes));
+				IntPtr attrsPtr = new IntPtr(&attributes);
 				this.Session.Invoke(() => NativeMethods.libssh2_sftp_fstat_ex(this.handle, attrsPtr, 0), this.disposer.Token, this.Sftp);
 				return attributes.filesize;
 			}
@@ -99,32 +99,28 @@ namespace Privobex.Ssh.Libssh2
 		}
 		public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
 		{
-			SftpStream.CheckArguments(buffer, offset, count);
+			CheckArguments(buffer, offset, count);
 			if (this.disposed)
 			{
 				throw new ObjectDisposedException("SftpStream");
 			}
-			int num;
+			int bytesRead;
 			if (count == 0)
 			{
-				num = 0;
+				bytesRead = 0;
 			}
 			else
 			{
-			    IntPtr ptr;
-				using (CancellationTokenSource combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[]
+				IntPtr result;
+				using (CancellationTokenSource combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, this.disposer.Token))
 				{
-					cancellationToken,
-					this.disposer.Token
-				}))
-				{
-				    GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+					GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 					try
 					{
 						// The buffer stays pinned until the awaited call completes, because native
 						// code writes into it at offset; freeing earlier would let the GC move it
 						// mid-read.
-						ptr = await this.Session.InvokeAsync(() => NativeMethods.libssh2_sftp_read(handle, IntPtr.Add(bufferHandle.AddrOfPinnedObject(), offset), new IntPtr(count)), combinedTokenSource.Token, this.Sftp).ConfigureAwait(false);
+						result = await this.Session.InvokeAsync(() => NativeMethods.libssh2_sftp_read(this.handle, IntPtr.Add(bufferHandle.AddrOfPinnedObject(), offset), new IntPtr(count)), combinedTokenSource.Token, this.Sftp).ConfigureAwait(false);
 					}
 					finally
 					{
@@ -133,13 +129,13 @@ namespace Privobex.Ssh.Libssh2
 				}
 				// A negative native return is passed through as-is, so callers can see values
 				// below zero rather than an exception.
-				num = ptr.ToInt32();
+				bytesRead = result.ToInt32();
 			}
-			return num;
+			return bytesRead;
 		}
 		public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
 		{
-			SftpStream.CheckArguments(buffer, offset, count);
+			CheckArguments(buffer, offset, count);
 			if (this.disposed)
 			{
 				throw new ObjectDisposedException("SftpStream");
@@ -148,13 +144,9 @@ namespace Privobex.Ssh.Libssh2
 			{
 				return;
 			}
-			using (CancellationTokenSource combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(new CancellationToken[]
+			using (CancellationTokenSource combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, this.disposer.Token))
 			{
-				cancellationToken,
-				this.disposer.Token
-			}))
-			{
-				GCHandle ptr = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+				GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 				try
 				{
 					int bytesWritten = 0;
@@ -163,43 +155,42 @@ namespace Privobex.Ssh.Libssh2
                         // Partial writes are retried from offset + bytesWritten with the remaining
                         // count; for count 100 and a first write of 60, the next call writes 40
                         // starting at offset + 60.
-                        var s = await this.Session.InvokeAsync(() => NativeMethods.libssh2_sftp_write(handle, IntPtr.Add(ptr.AddrOfPinnedObject(), offset + bytesWritten), new IntPtr(count - bytesWritten)), combinedTokenSource.Token, this.Sftp).ConfigureAwait(false);
+                        var written = await this.Session.InvokeAsync(() => NativeMethods.libssh2_sftp_write(this.handle, IntPtr.Add(bufferHandle.AddrOfPinnedObject(), offset + bytesWritten), new IntPtr(count - bytesWritten)), combinedTokenSource.Token, this.Sftp).ConfigureAwait(false);
 						// A zero or negative native return keeps this loop from advancing.
-						bytesWritten += s.ToInt32();
+						bytesWritten += written.ToInt32();
 					}
 				}
 				finally
 				{
-					ptr.Free();
+					bufferHandle.Free();
 				}
 			}
 		}
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			SftpStream.CheckArguments(buffer, offset, count);
+			CheckArguments(buffer, offset, count);
 			if (this.disposed)
 			{
 				throw new ObjectDisposedException("SftpStream");
 			}
-			int num;
+			int bytesRead;
 			if (count == 0)
 			{
-				num = 0;
+				bytesRead = 0;
 			}
 			else
 			{
-				GCHandle ptr = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+				GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 				try
 				{
-					IntPtr intPtr = this.Session.Invoke(() => NativeMethods.libssh2_sftp_read(handle, IntPtr.Add(ptr.AddrOfPinnedObject(), offset), new IntPtr(count)), this.disposer.Token, this.Sftp);
-					num = intPtr.ToInt32();
+					bytesRead = this.Session.Invoke(() => NativeMethods.libssh2_sftp_read(this.handle, IntPtr.Add(bufferHandle.AddrOfPinnedObject(), offset), new IntPtr(count)), this.disposer.Token, this.Sftp).ToInt32();
 				}
 				finally
 				{
-					ptr.Free();
+					bufferHandle.Free();
 				}
 			}
-			return num;
+			return bytesRead;
 		}
 		public override unsafe int ReadByte()
 		{
@@ -207,20 +198,20 @@ namespace Privobex.Ssh.Libssh2
 			{
 				throw new ObjectDisposedException("SftpStream");
 			}
-			byte c;
-			IntPtr bytePtr = new IntPtr((void*)(&c));
+			byte value;
+			IntPtr valuePtr = new IntPtr(&value);
 			// Like Read, this call goes through Session.Invoke with the disposer token.
-			int num = this.Session.Invoke(() => NativeMethods.libssh2_sftp_read(this.handle, bytePtr, new IntPtr(1)), this.disposer.Token, this.Sftp).ToInt32();
+			int bytesRead = this.Session.Invoke(() => NativeMethods.libssh2_sftp_read(this.handle, valuePtr, new IntPtr(1)), this.disposer.Token, this.Sftp).ToInt32();
 			int result;
-			if (num == 1)
+			if (bytesRead == 1)
 			{
-				result = (int)c;
+				result = value;
 			}
 			else
 			{
 				// Invoke already waits out EAGAIN; the base implementation, which reads one byte
 				// through Read, stays the fallback for it.
-				if (num == Libssh2Session.LIBSSH2_ERROR_EAGAIN)
+				if (bytesRead == Libssh2Session.LIBSSH2_ERROR_EAGAIN)
 				{
 					result = base.ReadByte();
 				}
@@ -233,7 +224,7 @@ namespace Privobex.Ssh.Libssh2
 		}
 		public override void Write(byte[] buffer, int offset, int count)
 		{
-			SftpStream.CheckArguments(buffer, offset, count);
+			CheckArguments(buffer, offset, count);
 			if (this.disposed)
 			{
 				throw new ObjectDisposedException("SftpStream");
@@ -242,19 +233,18 @@ namespace Privobex.Ssh.Libssh2
 			{
 				return;
 			}
-			GCHandle ptr = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+			GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 			try
 			{
-				int num = 0;
-				while (num < count)
+				int bytesWritten = 0;
+				while (bytesWritten < count)
 				{
-					IntPtr intPtr = this.Session.Invoke(() => NativeMethods.libssh2_sftp_write(handle, IntPtr.Add(ptr.AddrOfPinnedObject(), offset + num), new IntPtr(count - num)), this.disposer.Token, this.Sftp);
-					num += intPtr.ToInt32();
+					bytesWritten += this.Session.Invoke(() => NativeMethods.libssh2_sftp_write(this.handle, IntPtr.Add(bufferHandle.AddrOfPinnedObject(), offset + bytesWritten), new IntPtr(count - bytesWritten)), this.disposer.Token, this.Sftp).ToInt32();
 				}
 			}
 			finally
 			{
-				ptr.Free();
+				bufferHandle.Free();
 			}
 		}
 		public override unsafe void WriteByte(byte value)
@@ -265,7 +255,7 @@ namespace Privobex.Ssh.Libssh2
 			}
 			// Like Write, this call goes through Session.Invoke. Any result other than exactly one
 			// byte falls back to the base implementation, which writes through Write.
-			IntPtr valuePtr = new IntPtr((void*)(&value));
+			IntPtr valuePtr = new IntPtr(&value);
 			if (this.Session.Invoke(() => NativeMethods.libssh2_sftp_write(this.handle, valuePtr, new IntPtr(1)), this.disposer.Token, this.Sftp) != new IntPtr(1))
 			{
 				base.WriteByte(value);
@@ -312,7 +302,7 @@ namespace Privobex.Ssh.Libssh2
 				flags = new CULong(NativeMethods.LIBSSH2_SFTP_ATTR_SIZE),
 				filesize = value
 			};
-			IntPtr attrsPtr = new IntPtr((void*)(&attributes));
+			IntPtr attrsPtr = new IntPtr(&attributes);
 			// Passing 1 makes fstat_ex set attributes instead of reading them, as the Length
 			// getter does with 0.
 			this.Session.Invoke(() => NativeMethods.libssh2_sftp_fstat_ex(this.handle, attrsPtr, 1), this.disposer.Token, this.Sftp);

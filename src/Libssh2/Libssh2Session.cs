@@ -158,9 +158,9 @@ namespace Privobex.Ssh.Libssh2
                     }
                 }
 
-                using (var command2 = new MarshaledString(command))
+                using (var nativeCommand = new MarshaledString(command))
                 {
-                    await this.InvokeAsync(() => NativeMethods.libssh2_channel_process_startup(channel, "exec", 4, command2.Pointer, command2.Length), cancellationToken, IntPtr.Zero).ConfigureAwait(false);
+                    await this.InvokeAsync(() => NativeMethods.libssh2_channel_process_startup(channel, "exec", 4, nativeCommand.Pointer, nativeCommand.Length), cancellationToken, IntPtr.Zero).ConfigureAwait(false);
                 }
 
                 var decoders = new[] { new LineDecoder(outputDataReceived, Encoding.UTF8), new LineDecoder(errorDataReceived, Encoding.UTF8) };

@@ -49,10 +49,10 @@ namespace Privobex.Ssh.Libssh2
 
             var flags = Convert(fileAccess, fileMode);
 
-            using (var fileName2 = new MarshaledString(fileName))
+            using (var nativeFileName = new MarshaledString(fileName))
             {
                 var stream = new SftpStream(
-                    await this.session.InvokeHandleAsync(() => NativeMethods.libssh2_sftp_open_ex(this.sftp, fileName2.Pointer, fileName2.Length, flags, permissions.OctalValue, 0), this.disposer.Token, this.sftp).ConfigureAwait(false),
+                    await this.session.InvokeHandleAsync(() => NativeMethods.libssh2_sftp_open_ex(this.sftp, nativeFileName.Pointer, nativeFileName.Length, flags, permissions.OctalValue, 0), this.disposer.Token, this.sftp).ConfigureAwait(false),
                     flags,
                     this
                 );
@@ -71,15 +71,15 @@ namespace Privobex.Ssh.Libssh2
 
             var entries = new List<SftpFileInfo>();
 
-            using (var directoryName2 = new MarshaledString(directoryName))
+            using (var nativeDirectoryName = new MarshaledString(directoryName))
             {
-                IntPtr ptr;
+                IntPtr directoryHandle;
                 try
                 {
                     // The last argument 1 opens the path as a directory rather than a file. SFTP
                     // status 2 becomes a DirectoryNotFoundException.
-                    ptr = await this.session.InvokeHandleAsync(
-                        () => NativeMethods.libssh2_sftp_open_ex(this.sftp, directoryName2.Pointer, directoryName2.Length, NativeMethods.SftpFxf.Read, 0, 1),
+                    directoryHandle = await this.session.InvokeHandleAsync(
+                        () => NativeMethods.libssh2_sftp_open_ex(this.sftp, nativeDirectoryName.Pointer, nativeDirectoryName.Length, NativeMethods.SftpFxf.Read, 0, 1),
                         this.disposer.Token,
                         this.sftp
                     ).ConfigureAwait(false);
@@ -111,7 +111,7 @@ namespace Privobex.Ssh.Libssh2
                                 {
                                     length = await this.session.InvokeAsync(
                                         () => NativeMethods.libssh2_sftp_readdir_ex(
-                                            ptr,
+                                            directoryHandle,
                                             bufferHandle.AddrOfPinnedObject(),
                                             new IntPtr(buffer.Length),
                                             longentryHandle.AddrOfPinnedObject(),
@@ -159,7 +159,7 @@ namespace Privobex.Ssh.Libssh2
                 {
                     // Runs on normal end, cancellation or error, so the directory handle is always
                     // closed, through the session like every other call and with an empty token.
-                    await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_close_handle(ptr), CancellationToken.None, this.sftp).ConfigureAwait(false);
+                    await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_close_handle(directoryHandle), CancellationToken.None, this.sftp).ConfigureAwait(false);
                 }
             }
 
@@ -170,13 +170,13 @@ namespace Privobex.Ssh.Libssh2
             if (this.disposed)
                 throw new ObjectDisposedException("Libssh2SftpChannel");
 
-            using (var fileName2 = new MarshaledString(fileName))
+            using (var nativeFileName = new MarshaledString(fileName))
             {
                 try
                 {
                     // SFTP status 2 is swallowed, so deleting a file that is not there completes
                     // without error.
-                    await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_unlink_ex(this.sftp, fileName2.Pointer, fileName2.Length), this.disposer.Token, this.sftp).ConfigureAwait(false);
+                    await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_unlink_ex(this.sftp, nativeFileName.Pointer, nativeFileName.Length), this.disposer.Token, this.sftp).ConfigureAwait(false);
                 }
                 catch (SftpException ex) when (ex.SftpErrorCode == 2)
                 {
@@ -191,9 +191,9 @@ namespace Privobex.Ssh.Libssh2
             if (String.IsNullOrEmpty(path))
                 throw new ArgumentNullException("path");
 
-            using (var path2 = new MarshaledString(path))
+            using (var nativePath = new MarshaledString(path))
             {
-                await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_mkdir_ex(this.sftp, path2.Pointer, path2.Length, mode.OctalValue), this.disposer.Token, this.sftp).ConfigureAwait(false);
+                await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_mkdir_ex(this.sftp, nativePath.Pointer, nativePath.Length, mode.OctalValue), this.disposer.Token, this.sftp).ConfigureAwait(false);
             }
         }
         public async override Task DeleteDirectoryAsync(string path)
@@ -203,12 +203,12 @@ namespace Privobex.Ssh.Libssh2
             if (String.IsNullOrEmpty(path))
                 throw new ArgumentNullException("path");
 
-            using (var path2 = new MarshaledString(path))
+            using (var nativePath = new MarshaledString(path))
             {
                 try
                 {
                     // As with files, a directory that is already gone is not an error.
-                    await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_rmdir_ex(this.sftp, path2.Pointer, path2.Length), this.disposer.Token, this.sftp).ConfigureAwait(false);
+                    await this.session.InvokeAsync(() => NativeMethods.libssh2_sftp_rmdir_ex(this.sftp, nativePath.Pointer, nativePath.Length), this.disposer.Token, this.sftp).ConfigureAwait(false);
                 }
                 catch (SftpException ex) when (ex.SftpErrorCode == 2)
                 {
@@ -249,7 +249,7 @@ namespace Privobex.Ssh.Libssh2
 
             var attrs = new byte[Marshal.SizeOf(typeof(NativeMethods.SFTP_ATTRIBUTES))];
 
-            using (var path2 = new MarshaledString(path))
+            using (var nativePath = new MarshaledString(path))
             {
                 var attrsHandle = GCHandle.Alloc(attrs, GCHandleType.Pinned);
                 try
@@ -260,8 +260,8 @@ namespace Privobex.Ssh.Libssh2
                         await this.session.InvokeAsync(
                             () => NativeMethods.libssh2_sftp_stat_ex(
                                 this.sftp,
-                                path2.Pointer,
-                                path2.Length,
+                                nativePath.Pointer,
+                                nativePath.Length,
                                 NativeMethods.LIBSSH2_SFTP_STAT,
                                 attrsHandle.AddrOfPinnedObject()
                             ),
@@ -302,7 +302,7 @@ namespace Privobex.Ssh.Libssh2
                 // sent.
                 var data = new byte[Marshal.SizeOf(typeof(NativeMethods.SFTP_ATTRIBUTES))];
 
-                using (var path2 = new MarshaledString(path))
+                using (var nativePath = new MarshaledString(path))
                 {
                     var dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
                     try
@@ -333,8 +333,8 @@ namespace Privobex.Ssh.Libssh2
                             await this.session.InvokeAsync(
                                 () => NativeMethods.libssh2_sftp_stat_ex(
                                     this.sftp,
-                                    path2.Pointer,
-                                    path2.Length,
+                                    nativePath.Pointer,
+                                    nativePath.Length,
                                     NativeMethods.LIBSSH2_SFTP_SETSTAT,
                                     dataHandle.AddrOfPinnedObject()
                                 ),
